@@ -78,9 +78,8 @@ namespace TempReportDBWindows
                         {
                             return 0;
                         }
-                        // The column is declared integer, and the value is unboxed straight to
-                        // int.
-                        return (int)val;
+                        // The integer column comes back as a long, so it is converted to int.
+                        return Convert.ToInt32(val);
                     }
                 }
             }
@@ -157,14 +156,12 @@ namespace TempReportDBWindows
 
                     _conn.Open();
 
-                    lock (PagesTableLock)
                     {
                         var cmd = _conn.CreateCommand();
                         cmd.CommandText = "CREATE TABLE IF NOT EXISTS Pages ( nodeserial integer, pagenum INTEGER, logid varchar(14), data BLOB, primary key (nodeserial, pagenum, logid))";
                         cmd.ExecuteNonQuery();
                     }
 
-                    lock (CacheTableLock)
                     {
                         var cmd = _conn.CreateCommand();
                         cmd.CommandText = "CREATE TABLE IF NOT EXISTS Cache ( nodeserial integer, name text, value text, primary key (nodeserial, name))";
