@@ -22,7 +22,7 @@ namespace TempReportDBWindows
         /// <summary>
         /// Per-node settings cache: serial, then name, then value. It is static, so every instance
         /// shares it. An empty string here also records "no row", so repeat misses do not query the
-        /// table again.
+        /// table again. Every access locks the dictionary, inside CacheTableLock where both are taken.
         /// </summary>
         private static Dictionary<int, Dictionary<string, string>> cacheLevel2 = new Dictionary<int, Dictionary<string, string>>();
         /// <summary>
@@ -134,15 +134,15 @@ namespace TempReportDBWindows
         private static SQLiteConnection _conn = null;
         /// <summary>
         /// Opens the connection on first use and reopens it once 30 minutes have passed since it
-        /// was last opened. Each open re-runs the CREATE TABLE IF NOT EXISTS statements, so a new
+        /// was last asked for. Each open re-runs the CREATE TABLE IF NOT EXISTS statements, so a new
         /// file gets its schema.
         /// </summary>
         public static SQLiteConnection getConnection()
         {
             lock (connectLocker)
             {	
-                // lastConnectTime is set only when the connection opens, not when it is used. The
-                // reopen therefore happens every 30 minutes even while calls keep coming.
+                // lastConnectTime is set on every call, so the reopen comes only after 30 minutes
+                // without a call, not under readers and transactions in use while calls come.
                 if(_conn != null && (DateTime.Now - lastConnectTime).TotalMinutes >= 30)
                 {
                     _conn.Close();
@@ -193,12 +193,9 @@ namespace TempReportDBWindows
                         cmd.CommandText = "CREATE TABLE IF NOT EXISTS ExportValues ( export_system text, nodeserial integer, logid varchar(14), page_number integer, measurements integer, primary key (export_system, nodeserial, logid, page_number))";
                         cmd.ExecuteNonQuery();
                     }
-
-                    // This is set after the tables exist, so the 30-minute count starts from a
-                    // fully prepared connection.
-                    lastConnectTime = DateTime.Now;
                 }
 
+                lastConnectTime = DateTime.Now;
                 return _conn;
             }
         }
@@ -294,8 +291,14 @@ namespace TempReportDBWindows
 
             // The memory caches are cleared after the tables, so a value cached from the tables
             // cannot outlive this call.
-            cacheLevel2.Clear();
-            cacheLevel2Pages.Clear();
+            lock (cacheLevel2)
+            {
+                cacheLevel2.Clear();
+            }
+            lock (PagesTableLock)
+            {
+                cacheLevel2Pages.Clear();
+            }
         }
 
         /// <summary>
@@ -385,13 +388,16 @@ namespace TempReportDBWindows
         /// </summary>
         public string getNodeValue(int serialNumber, string key)
         {
-            if (!cacheLevel2.ContainsKey(serialNumber))
+            lock (cacheLevel2)
             {
-                cacheLevel2[serialNumber] = new Dictionary<string, string>();
-            }
-            if (cacheLevel2[serialNumber].ContainsKey(key))
-            {
-                return cacheLevel2[serialNumber][key];
+                if (!cacheLevel2.ContainsKey(serialNumber))
+                {
+                    cacheLevel2[serialNumber] = new Dictionary<string, string>();
+                }
+                if (cacheLevel2[serialNumber].ContainsKey(key))
+                {
+                    return cacheLevel2[serialNumber][key];
+                }
             }
 
             // Stays "" when no row matches, so a missing key returns "" rather than null.
@@ -430,11 +436,16 @@ namespace TempReportDBWindows
                         }
                     }
                 }
-            }
 
-            // A miss is cached as well, so a later call returns this value without touching the
-            // table.
-            cacheLevel2[serialNumber][key] = returnVal;
+                // A miss is cached as well, so a later call returns this value without touching the
+                // table. A value set since the check above is kept, and the node's map is made
+                // again if DeleteAll cleared it.
+                lock (cacheLevel2)
+                {
+                    cacheLevel2.TryAdd(serialNumber, new Dictionary<string, string>());
+                    cacheLevel2[serialNumber].TryAdd(key, returnVal);
+                }
+            }
 
             return returnVal;
         }
@@ -557,11 +568,14 @@ namespace TempReportDBWindows
 
                                 // The memory cache is updated before the row is written, so
                                 // readers in this process see the new value at once.
-                                if (!cacheLevel2.ContainsKey(serial))
+                                lock (cacheLevel2)
                                 {
-                                    cacheLevel2[serial] = new Dictionary<string, string>();
+                                    if (!cacheLevel2.ContainsKey(serial))
+                                    {
+                                        cacheLevel2[serial] = new Dictionary<string, string>();
+                                    }
+                                    cacheLevel2[serial][key] = val;
                                 }
-                                cacheLevel2[serial][key] = val;
 
                                 var param1 = cmd.CreateParameter();
                                 param1.ParameterName = "@1";
@@ -613,20 +627,31 @@ namespace TempReportDBWindows
         /// </summary>
         public void setNodeValue(int serialNumber, string key, string value)
         {
-            if (!cacheLevel2.ContainsKey(serialNumber))
+            lock (cacheLevel2)
             {
-                cacheLevel2[serialNumber] = new Dictionary<string, string>();
+                if (!cacheLevel2.ContainsKey(serialNumber))
+                {
+                    cacheLevel2[serialNumber] = new Dictionary<string, string>();
+                }
+                cacheLevel2[serialNumber][key] = value;
             }
-            cacheLevel2[serialNumber][key] = value;
 
             // Background threads do not keep the process alive, so a write still pending at exit
             // may never reach the file.
             new Thread(delegate()
             {
-                // Writers queue on the table lock one after another. The order in which their
-                // threads start is not fixed.
+                // Writers queue on the table lock one after another, in no fixed order, so each
+                // writes the newest value the memory cache holds for the key.
                 lock (CacheTableLock)
                 {
+                    lock (cacheLevel2)
+                    {
+                        if (cacheLevel2.ContainsKey(serialNumber) && cacheLevel2[serialNumber].ContainsKey(key))
+                        {
+                            value = cacheLevel2[serialNumber][key];
+                        }
+                    }
+
                     using (var cmd = new SQLiteCommand("INSERT OR REPLACE INTO Cache (nodeserial, name, value) VALUES (@1, @2, @3)"))
                     {
                         cmd.Connection = getConnection();
@@ -672,18 +697,19 @@ namespace TempReportDBWindows
         {
             byte[] returnVal = null;
 
-            if (cacheLevel2Pages != null &&
-                cacheLevel2Pages.ContainsKey(serialNumber) &&
-                cacheLevel2Pages[serialNumber] != null &&
-                cacheLevel2Pages[serialNumber].ContainsKey(logid) && 
-                cacheLevel2Pages[serialNumber][logid] != null &&
-                cacheLevel2Pages[serialNumber][logid].ContainsKey(pageNumber))
-            {
-                return cacheLevel2Pages[serialNumber][logid][pageNumber];
-            }
-
+            // The page cache is changed under PagesTableLock, so it is read under it too.
             lock (PagesTableLock)
             {
+                if (cacheLevel2Pages != null &&
+                    cacheLevel2Pages.ContainsKey(serialNumber) &&
+                    cacheLevel2Pages[serialNumber] != null &&
+                    cacheLevel2Pages[serialNumber].ContainsKey(logid) && 
+                    cacheLevel2Pages[serialNumber][logid] != null &&
+                    cacheLevel2Pages[serialNumber][logid].ContainsKey(pageNumber))
+                {
+                    return cacheLevel2Pages[serialNumber][logid][pageNumber];
+                }
+
                 using (var cmd = new SQLiteCommand("SELECT data FROM Pages WHERE nodeserial == @1 AND pagenum == @2 AND logid == @3"))
                 {
                     cmd.Connection = getConnection();

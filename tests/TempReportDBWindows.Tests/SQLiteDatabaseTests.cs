@@ -89,6 +89,20 @@ namespace TempReportDBWindows.Tests
 
             var names = new[] { "bool", "date", "long", "nodate", "text" };
             waitFor(() => names.All(db.getNodeValueNames(9101).Contains));
+
+            // Each write runs on its own thread, and the table keeps the last value set.
+            for (int i = 0; i < 1000; i++)
+            {
+                db.setNodeValue(9102, "k" + i, "old");
+                db.setNodeValue(9102, "k" + i, "new");
+            }
+            waitFor(() =>
+            {
+                using (var cmd = new SQLiteCommand("SELECT count(*) FROM Cache WHERE nodeserial == 9102 AND value == 'new'", SQLiteDatabase.getConnection()))
+                {
+                    return (long)cmd.ExecuteScalar() == 1000;
+                }
+            });
         }
 
         [Fact]
@@ -238,6 +252,17 @@ namespace TempReportDBWindows.Tests
             Assert.Equal(new[] { "test-gw-1", "test-gw-2" }, gateways.Select(g => g.Mac));
             Assert.Equal("second", gateways[1].Name);
             Assert.Equal("127.0.0.2", gateways[1].IpAddress);
+
+            // Calls keep the connection from being reopened under a listing still being read.
+            var lastConnectTime = typeof(SQLiteDatabase).GetField("lastConnectTime", BindingFlags.NonPublic | BindingFlags.Static);
+            lastConnectTime.SetValue(null, DateTime.Now.AddMinutes(-30).AddMilliseconds(300));
+            using (var listing = db.getGateways().GetEnumerator())
+            {
+                Assert.True(listing.MoveNext());
+                Thread.Sleep(500);
+                db.GetAllNodes();
+                Assert.True(listing.MoveNext());
+            }
 
             db.deleteGateway("test-gw-none");
             db.deleteGateway("test-gw-1");
