@@ -5,7 +5,6 @@ using System.Text;
 using System.Data;
 using System.Data.SQLite;
 using System.Threading;
-using System.Diagnostics;
 using TempReport.API;
 using System.Security.Principal;
 using System.Security.Permissions;
@@ -772,8 +771,6 @@ namespace TempReportDBWindows
                     {
                         cmd.CommandText = "INSERT OR REPLACE INTO Pages (nodeserial, pagenum, logid, data) VALUES (@1, @2, @3, @4)";
 
-                        Stopwatch sw = new Stopwatch();
-                        sw.Start();
                         // All rows share one transaction, so a failure part way leaves none of
                         // them in the file. Pages already put in the memory cache stay there.
                         for (int i = 0; i < serialNumber.Count; i++)
@@ -829,7 +826,6 @@ namespace TempReportDBWindows
 
                         //Done, commit
                         trans.Commit();
-                        sw.Stop();
                     }
                 }
             }
